@@ -189,8 +189,8 @@ public sealed class ProfileManagerForm : Form
                 TablasPermitidas = activeProfile?.Conexion.TablasPermitidas.ToList() ?? ["dbo.*"]
             }
         };
-        using var form = new ConfigurationForm(_configService, _config, profile, isFirstRun: false,
-            addNewProfile: true, fixedErp: _licensedErp);
+        using var form = new ConfigurationForm(_configService, _config, profile, firstRun: false,
+            isNew: true, licensedErp: _licensedErp);
         if (form.ShowDialog(this) == DialogResult.OK) RefreshGrid(profile.Id);
     }
 
@@ -198,8 +198,8 @@ public sealed class ProfileManagerForm : Form
     {
         var profile = SelectedProfile();
         if (profile is null) return;
-        using var form = new ConfigurationForm(_configService, _config, profile, isFirstRun: false,
-            fixedErp: _licensedErp);
+        using var form = new ConfigurationForm(_configService, _config, profile, firstRun: false,
+            isNew: false, licensedErp: _licensedErp);
         if (form.ShowDialog(this) == DialogResult.OK) RefreshGrid(profile.Id);
     }
 

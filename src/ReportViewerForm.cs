@@ -125,6 +125,14 @@ public sealed class ReportViewerForm : Form
     /// </summary>
     private int _currentSearchMatch = -1;
 
+    /// <summary>
+    /// The viewer MainForm opens: preferences and the load log live in the data directory, and the
+    /// report runs once the window is shown.
+    /// </summary>
+    public ReportViewerForm(ReportDefinition report, DatabaseSettings databaseSettings, Func<bool> authorize, string dataDirectory)
+        : this(report, databaseSettings, authorize, true, new ReportGroupingPreferencesService(dataDirectory), columnPreferences: new ReportColumnPreferencesService(dataDirectory)) =>
+        _loadDiagnostics = new ReportLoadDiagnostics(dataDirectory);
+
     internal ReportViewerForm(ReportDefinition report, DatabaseSettings databaseSettings, Func<bool>? authorize, bool autoExecute, ReportGroupingPreferencesService? groupingPreferences = null, IReportQuerySessionFactory? queryFactory = null, ReportColumnPreferencesService? columnPreferences = null)
     {
         _report = report;

@@ -262,7 +262,7 @@ public sealed partial class CatalogUpdateService
         if (response.StatusCode == HttpStatusCode.NotFound) throw new FileNotFoundException(notFoundMessage);
         response.EnsureSuccessStatusCode();
         if (response.Content.Headers.ContentLength > maximumBytes) throw new InvalidDataException("El archivo descargado supera el tamaño máximo permitido.");
-        await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
+        using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
         using var destination = new MemoryStream();
         var buffer = new byte[81920];
         while (true)
@@ -350,6 +350,8 @@ public sealed partial class CatalogUpdateService
     /// </summary>
     [GeneratedRegex("^[A-Za-z0-9][A-Za-z0-9_-]{0,63}$")]
     private static partial Regex SafeCatalogFolderRegex();
+    private sealed record CatalogSource(string Url, ReportCatalogKind Kind, string CustomerCatalogCode);
+    private sealed record DownloadedCatalog(CatalogSource Source, ReportCatalog Catalog, byte[] Content, byte[]? SignatureContent);
 }
 /// <summary>
 /// ActiveReports counts only reports with Activo set in the merged catalogue.

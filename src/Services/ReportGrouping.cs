@@ -191,4 +191,34 @@ internal sealed class ReportLoadDiagnostics(string dataDirectory)
     private static readonly object Sync = new();
 
     internal string LogPath { get; } = Path.Combine(dataDirectory, "Diagnostico", "cargas.jsonl");
+
+    /// <summary>
+    /// Appends one JSON line per stage. It is called from catch blocks, so a file or permission
+    /// error is swallowed rather than replacing the report's own error.
+    /// </summary>
+    internal void Write(Guid execution, string reportId, string stage, long elapsedMilliseconds, string outcome, int? sqlNumber)
+    {
+        try
+        {
+            string line = JsonSerializer.Serialize(new
+            {
+                TimestampUtc = DateTime.UtcNow,
+                Execution = execution,
+                ReportId = reportId,
+                Stage = stage,
+                ElapsedMilliseconds = elapsedMilliseconds,
+                Outcome = outcome,
+                SqlNumber = sqlNumber
+            });
+            // Several viewers may be open at once; the lock keeps their lines whole.
+            lock (Sync)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(LogPath)!);
+                File.AppendAllText(LogPath, line + Environment.NewLine);
+            }
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+        }
+    }
 }

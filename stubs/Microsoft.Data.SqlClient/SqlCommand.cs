@@ -1,0 +1,79 @@
+// Stand-in for Microsoft.Data.SqlClient running on SQLite for this machine (see README.md).
+using System.Data;
+using Microsoft.Data.Sqlite;
+
+namespace Microsoft.Data.SqlClient;
+
+public sealed class SqlCommand(string cmdText, SqlConnection connection) : IDisposable
+{
+    /// <summary>
+    /// SQLITE_INTERRUPT, the result of sqlite3_interrupt on a running statement.
+    /// </summary>
+    private const int Interrupted = 9;
+
+    public string CommandText { get; set; } = cmdText;
+
+    /// <summary>
+    /// Seconds, 30 by default as in the real client; 0 waits without limit.
+    /// </summary>
+    public int CommandTimeout { get; set; } = 30;
+
+    public SqlParameterCollection Parameters { get; } = new();
+
+    /// <summary>
+    /// Runs on a pool thread and reads every row before returning, so a slow statement never holds
+    /// the caller's (UI) thread and the token or the timeout can interrupt it at any point.
+    /// </summary>
+    public Task<SqlDataReader> ExecuteReaderAsync(CancellationToken cancellationToken) => Task.Run(() =>
+    {
+        SqliteConnection database = connection.Database
+            ?? throw new InvalidOperationException("ExecuteReader requires an open and available Connection.");
+        using var timeout = new CancellationTokenSource();
+        if (CommandTimeout > 0) timeout.CancelAfter(TimeSpan.FromSeconds(CommandTimeout));
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeout.Token);
+        // Disposing the registration waits for a running callback, so the interrupt never reaches
+        // a connection that has been closed meanwhile.
+        using var interrupt = linked.Token.Register(() => SQLitePCL.raw.sqlite3_interrupt(database.Handle));
+        try
+        {
+            using SqliteCommand command = database.CreateCommand();
+            command.CommandText = SqliteDialect.Translate(CommandText);
+            foreach (SqlParameter parameter in Parameters.Items) command.Parameters.AddWithValue(parameter.ParameterName, parameter.Value);
+            using SqliteDataReader reader = command.ExecuteReader();
+            var rows = new DataTable();
+            rows.Load(reader);
+            return new SqlDataReader(rows.CreateDataReader());
+        }
+        // The real client also reports a cancelled or timed-out statement as a SqlException.
+        catch (SqliteException exception) when (exception.SqliteErrorCode == Interrupted && linked.IsCancellationRequested)
+        {
+            throw cancellationToken.IsCancellationRequested
+                ? new SqlException("Operation cancelled by user.", 0, exception)
+                : new SqlException("Execution Timeout Expired. The timeout period elapsed prior to completion of the operation or the server is not responding.", -2, exception);
+        }
+        catch (SqliteException exception)
+        {
+            throw new SqlException(exception.Message, exception.SqliteErrorCode, exception);
+        }
+    }, cancellationToken);
+
+    public void Dispose() { }
+}
+
+public sealed class SqlParameterCollection
+{
+    internal List<SqlParameter> Items { get; } = [];
+
+    public SqlParameter AddWithValue(string parameterName, object value)
+    {
+        var parameter = new SqlParameter(parameterName, value);
+        Items.Add(parameter);
+        return parameter;
+    }
+}
+
+public sealed class SqlParameter(string parameterName, object value)
+{
+    public string ParameterName { get; set; } = parameterName;
+    public object Value { get; set; } = value;
+}

@@ -1,0 +1,131 @@
+using System.Diagnostics;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ALVELIO.Informes.Lanzador.Tests.Support;
+
+/// <summary>
+/// Runs Windows Forms code as the program does: on one STA thread that pumps messages.
+/// </summary>
+internal static class Ui
+{
+    public static void Run(Action body)
+    {
+        Exception? error = null;
+        var thread = new Thread(() =>
+        {
+            try { body(); }
+            catch (Exception exception) { error = exception; }
+            finally
+            {
+                foreach (var form in Application.OpenForms.Cast<Form>().ToArray()) form.Dispose();
+            }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        if (!thread.Join(TimeSpan.FromMinutes(3))) throw new TimeoutException("La prueba de interfaz no ha terminado.");
+        if (error is not null) ExceptionDispatchInfo.Capture(error).Throw();
+    }
+
+    public static void WaitUntil(Func<bool> condition, int timeoutMilliseconds = 30_000)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (watch.ElapsedMilliseconds > timeoutMilliseconds) throw new TimeoutException("La condición esperada no se ha cumplido.");
+            Application.DoEvents();
+            Thread.Sleep(5);
+        }
+    }
+
+    public static T Field<T>(object owner, string name) =>
+        (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner)!;
+
+    public static void SetField(object owner, string name, object value) =>
+        owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(owner, value);
+
+    public static object? Call(object owner, string name, params object?[] arguments) =>
+        owner.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(owner, arguments);
+
+    public static IEnumerable<T> Descendants<T>(Control root) where T : Control =>
+        root.Controls.Cast<Control>().SelectMany(child => (child is T match ? [match] : Array.Empty<T>()).Concat(Descendants<T>(child)));
+
+    public static T Button<T>(Control root, string text) where T : Button =>
+        Descendants<T>(root).Single(button => button.Text == text);
+}
+
+/// <summary>
+/// Answers the modal windows the code under test opens, from a timer that also ticks inside their
+/// modal loops. Message boxes are recorded and answered by <see cref="Answer"/>; other dialogs go
+/// to the handlers registered with <see cref="On{T}"/>, each used once, in order.
+/// </summary>
+internal sealed class Dialogs : IDisposable
+{
+    private readonly System.Windows.Forms.Timer _timer = new() { Interval = 25 };
+    private readonly HashSet<Form> _handled = [];
+    private readonly List<(Type Type, Action<object> Handle)> _handlers = [];
+
+    public Dialogs()
+    {
+        _timer.Tick += (_, _) => AnswerOpenDialogs();
+        _timer.Start();
+    }
+
+    /// <summary>Caption and text of each message box, as "caption: text".</summary>
+    public List<string> Messages { get; } = [];
+
+    /// <summary>Yes/No boxes are answered No, other boxes OK, unless the test says otherwise.</summary>
+    public Func<string, DialogResult>? Answer { get; set; }
+
+    /// <summary>A file dialog (Open or Save) answered with this path, or a form of type T.</summary>
+    public Dialogs On<T>(Action<T> handle)
+    {
+        _handlers.Add((typeof(T), target => handle((T)target)));
+        return this;
+    }
+
+    public Dialogs File(string path) => On<FileDialog>(dialog =>
+    {
+        Ui.Field<ComboBox>(dialog, "fileNameComboBox").Text = path;
+        typeof(FileDialog).GetMethod("OnClickOpenSaveButton", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(dialog, [dialog, EventArgs.Empty]);
+    });
+
+    public string Last => Messages.Count == 0 ? string.Empty : Messages[^1];
+
+    private void AnswerOpenDialogs()
+    {
+        foreach (var form in Application.OpenForms.Cast<Form>().ToArray())
+        {
+            if (!form.Modal || !form.Visible || !_handled.Add(form)) continue;
+            if (form.GetType().Name == "MessageBoxForm")
+            {
+                var text = Ui.Field<string>(form, "msgbox_text");
+                Messages.Add(form.Text + ": " + text);
+                var buttons = Ui.Field<MessageBoxButtons>(form, "msgbox_buttons");
+                form.DialogResult = Answer?.Invoke(text) ?? (buttons == MessageBoxButtons.YesNo ? DialogResult.No : DialogResult.OK);
+                continue;
+            }
+            object target = form.GetType().Name == "DialogForm" ? Ui.Field<CommonDialog>(form, "owner") : form;
+            var index = _handlers.FindIndex(handler => handler.Type.IsInstanceOfType(target));
+            if (index < 0)
+            {
+                // Throwing here would end in the runtime's own error dialog, so the test sees it.
+                Messages.Add("Diálogo no esperado: " + form.Text);
+                form.DialogResult = DialogResult.Cancel;
+                continue;
+            }
+            var (_, handle) = _handlers[index];
+            _handlers.RemoveAt(index);
+            handle(target);
+        }
+    }
+
+    public void Dispose()
+    {
+        _timer.Stop();
+        _timer.Dispose();
+    }
+}
