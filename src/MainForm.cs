@@ -386,7 +386,7 @@ public sealed class MainForm : Form
         };
         // Deferred so the rebuild runs after the form has finished rescaling and S() and the
         // widths reflect the new DPI.
-        DpiChanged += (_, _) => BeginInvoke(new Action(RenderCards));
+        DeviceDpiCompat.OnDpiChanged(this, () => BeginInvoke(new Action(RenderCards)));
         // Runs on theme changes: the menu colours and appearance check marks are set here, and the
         // cards and status bar are rebuilt with the new palette.
         StudioTheme.Track(this, () =>
@@ -598,6 +598,8 @@ public sealed class MainForm : Form
     /// Converts 96-DPI logical units to device pixels; at 144 DPI, S(280) is 420.
     /// </summary>
     private int S(int value) => LogicalToDeviceUnits(value);
+    private new int LogicalToDeviceUnits(int value) => DeviceDpiCompat.LogicalToDeviceUnits(this, value);
+    private new int DeviceDpi => DeviceDpiCompat.DeviceDpi(this);
     /// <summary>
     /// Measured on the viewport, not on the cards panel, which is wider by the hidden scroll bar.
     /// Example: a 944-pixel viewport minus 44 of padding gives 900. Never below 1, so the column

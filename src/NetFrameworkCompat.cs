@@ -20,6 +20,34 @@ namespace ALVELIO.Informes.Lanzador
         }
     }
 
+    /// <summary>
+    /// Mono's Windows Forms (6.8) has no per-monitor DPI: Control.DeviceDpi, LogicalToDeviceUnits
+    /// and Form.DpiChanged are missing, and every window is laid out at 96 DPI. The real members are
+    /// reached only from methods that Mono never compiles.
+    /// </summary>
+    internal static class DeviceDpiCompat
+    {
+        private static readonly bool Missing = typeof(Control).GetProperty("DeviceDpi") is null;
+
+        internal static int DeviceDpi(Control control) => Missing ? 96 : RealDeviceDpi(control);
+
+        internal static int LogicalToDeviceUnits(Control control, int value) => Missing ? value : RealLogicalToDeviceUnits(control, value);
+
+        internal static void OnDpiChanged(Form form, Action handler)
+        {
+            if (!Missing) SubscribeDpiChanged(form, handler);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int RealDeviceDpi(Control control) => control.DeviceDpi;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int RealLogicalToDeviceUnits(Control control, int value) => control.LogicalToDeviceUnits(value);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void SubscribeDpiChanged(Form form, Action handler) => form.DpiChanged += (_, _) => handler();
+    }
+
     internal static class NetFrameworkCompat
     {
         private static readonly ConcurrentDictionary<(Type, string), Regex> Regexes = new();

@@ -626,6 +626,8 @@ public sealed class ReportViewerForm : Form
         }));
     }
 
+    private new int LogicalToDeviceUnits(int value) => DeviceDpiCompat.LogicalToDeviceUnits(this, value);
+
     private void UpdateFiltersAreaHeight()
     {
         // Changing the row height raises Resize and SizeChanged, which queue this again, so the

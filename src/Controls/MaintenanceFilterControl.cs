@@ -41,10 +41,10 @@ internal sealed class MaintenanceFilterControl : Control
     internal MaintenanceFilterControl(bool multiple)
     {
         _multiple = multiple;
+        // Focus goes to the summary button inside, never to this container.
+        SetStyle(ControlStyles.Selectable, false);
+        TabStop = false;
         BackColor = StudioTheme.Input;
-        _summary.BackColor = StudioTheme.Input;
-        _summary.ForeColor = StudioTheme.Text;
-        _summary.BorderColor = StudioTheme.Line;
         _summary.Click += (_, _) => OpenDropDown();
         _choices.ItemCheck += (_, e) =>
         {
@@ -150,8 +150,10 @@ internal sealed class MaintenanceFilterControl : Control
         _list.ForeColor = StudioTheme.Text;
         _dropDown.BackColor = StudioTheme.Input;
         // At most 12 rows show at once; longer lists scroll.
-        _listHost.Size = new Size(Width, Math.Min(_list.Items.Count, 12) * _list.ItemHeight + LogicalToDeviceUnits(4));
-        _dropDown.Show(this, new Point(0, Height + LogicalToDeviceUnits(2)));
+        _listHost.Size = new Size(Width, Math.Min(_list.Items.Count, 12) * _list.ItemHeight + DeviceDpiCompat.LogicalToDeviceUnits(this, 4));
+        _dropDown.Show(this, new Point(0, Height + DeviceDpiCompat.LogicalToDeviceUnits(this, 2)));
+        // Mono's host leaves the list where an earlier layout put it, partly outside the drop-down.
+        _list.Bounds = _listHost.Bounds;
         _list.Focus();
     }
 

@@ -34,6 +34,7 @@ internal sealed class StudioScrollBar : Control
     /// </summary>
     internal int Offset => -_target.AutoScrollPosition.Y;
     private void TargetScrolled(object? sender, EventArgs e) => Invalidate();
+    private new int LogicalToDeviceUnits(int value) => DeviceDpiCompat.LogicalToDeviceUnits(this, value);
 
     private void TargetLayout(object? sender, LayoutEventArgs e) => Invalidate();
 

@@ -38,6 +38,7 @@ internal sealed class StudioSearchBox : StudioSurfacePanel
 
     private sealed class SearchIcon : Control
     {
+        private new int LogicalToDeviceUnits(int value) => DeviceDpiCompat.LogicalToDeviceUnits(this, value);
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
