@@ -135,7 +135,7 @@ internal static class TestCatalog
     /// <summary>catalogo.sig.json for the content, signed for the given ERP, customer and version.</summary>
     public static byte[] Signature(byte[] content, string version = "1.0.0", string customer = "CLIENTEDEMO", string erp = "SAGE200")
     {
-        var sha256 = Convert.ToHexString(SHA256.HashData(content));
+        var sha256 = Hex(content);
         var payload = CatalogSignatureContract.CreatePayload(erp, "CUSTOMER", customer, version, sha256);
         return Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new
         {
@@ -148,6 +148,12 @@ internal static class TestCatalog
             sha256,
             signatureBase64 = Convert.ToBase64String(Key.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
         }));
+    }
+
+    public static string Hex(byte[] content)
+    {
+        using var sha256 = SHA256.Create();
+        return BitConverter.ToString(sha256.ComputeHash(content)).Replace("-", string.Empty);
     }
 
     public static void Install(ConfigService config, byte[]? content = null)
