@@ -31,16 +31,6 @@ internal sealed class AppearancePreferencesService(string dataDirectory)
     {
         if (!Enum.IsDefined(mode)) throw new ArgumentOutOfRangeException(nameof(mode));
 
-        Directory.CreateDirectory(Path.GetDirectoryName(PreferencesPath)!);
-        string temporaryPath = PreferencesPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try
-        {
-            File.WriteAllText(temporaryPath, JsonSerializer.Serialize(mode));
-            File.Move(temporaryPath, PreferencesPath, overwrite: true);
-        }
-        finally
-        {
-            if (File.Exists(temporaryPath)) File.Delete(temporaryPath);
-        }
+        ConfigService.WriteAtomically(PreferencesPath, JsonSerializer.SerializeToUtf8Bytes(mode));
     }
 }
