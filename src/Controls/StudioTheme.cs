@@ -298,8 +298,9 @@ internal static class StudioTheme
         grid.ColumnHeadersDefaultCellStyle.ForeColor = HeaderText;
         grid.ColumnHeadersDefaultCellStyle.SelectionBackColor = GridHeader;
         grid.ColumnHeadersDefaultCellStyle.SelectionForeColor = HeaderText;
-        // Copies the existing style so font, format and alignment survive the recolour.
-        grid.DefaultCellStyle = new DataGridViewCellStyle(grid.DefaultCellStyle) { BackColor = Surface, ForeColor = Text, SelectionBackColor = Selection, SelectionForeColor = Text };
+        // Copies the existing style so font, format and alignment survive the recolour. Mono's grid
+        // paints no text with a style that has no font, so the grid's own font is named.
+        grid.DefaultCellStyle = new DataGridViewCellStyle(grid.DefaultCellStyle) { BackColor = Surface, ForeColor = Text, SelectionBackColor = Selection, SelectionForeColor = Text, Font = grid.DefaultCellStyle.Font ?? grid.Font };
         grid.AlternatingRowsDefaultCellStyle.BackColor = Alternate;
         grid.RowHeadersDefaultCellStyle.BackColor = Surface;
         grid.RowHeadersDefaultCellStyle.ForeColor = Text;
