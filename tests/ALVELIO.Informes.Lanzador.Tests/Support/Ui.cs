@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
@@ -7,25 +8,39 @@ using System.Runtime.ExceptionServices;
 namespace ALVELIO.Informes.Lanzador.Tests.Support;
 
 /// <summary>
-/// Runs Windows Forms code as the program does: on one STA thread that pumps messages.
+/// Runs Windows Forms code as the program does: on one STA thread that pumps messages. It is the
+/// same thread for every test, because Mono's WindowsFormsSynchronizationContext posts through a
+/// control made on the first UI thread, so awaits in the forms resume only there.
 /// </summary>
 internal static class Ui
 {
+    private static readonly BlockingCollection<Action> Work = [];
+
+    static Ui()
+    {
+        var thread = new Thread(() =>
+        {
+            foreach (var work in Work.GetConsumingEnumerable()) work();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+    }
+
     public static void Run(Action body)
     {
         Exception? error = null;
-        var thread = new Thread(() =>
+        using var done = new ManualResetEventSlim();
+        Work.Add(() =>
         {
             try { body(); }
             catch (Exception exception) { error = exception; }
             finally
             {
                 foreach (var form in Application.OpenForms.Cast<Form>().ToArray()) form.Dispose();
+                done.Set();
             }
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        if (!thread.Join(TimeSpan.FromMinutes(3))) throw new TimeoutException("La prueba de interfaz no ha terminado.");
+        if (!done.Wait(TimeSpan.FromMinutes(3))) throw new TimeoutException("La prueba de interfaz no ha terminado.");
         if (error is not null) ExceptionDispatchInfo.Capture(error).Throw();
     }
 
@@ -88,7 +103,8 @@ internal sealed class Dialogs : IDisposable
 
     public Dialogs File(string path) => On<FileDialog>(dialog =>
     {
-        Ui.Field<ComboBox>(dialog, "fileNameComboBox").Text = path;
+        // Mono declares the field on FileDialog itself, not on the Open or Save dialog.
+        ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(dialog)!).Text = path;
         typeof(FileDialog).GetMethod("OnClickOpenSaveButton", BindingFlags.Instance | BindingFlags.NonPublic)!
             .Invoke(dialog, [dialog, EventArgs.Empty]);
     });
