@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 
@@ -18,6 +19,9 @@ internal static class Ui
 
     static Ui()
     {
+        // Mono's file dialogs open on the desktop folder and stop on a message box where there is
+        // none, as on a CI machine.
+        Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.GetTempPath());
         var thread = new Thread(() =>
         {
             foreach (var work in Work.GetConsumingEnumerable()) work();
@@ -82,6 +86,8 @@ internal sealed class Dialogs : IDisposable
     private readonly HashSet<Form> _handled = [];
     private readonly List<(Type Type, Action<object> Handle)> _handlers = [];
 
+    private Exception? _failure;
+
     public Dialogs()
     {
         _timer.Tick += (_, _) => AnswerOpenDialogs();
@@ -135,7 +141,17 @@ internal sealed class Dialogs : IDisposable
             }
             var (_, handle) = _handlers[index];
             _handlers.RemoveAt(index);
-            handle(target);
+            // Posted, so this timer keeps answering the dialogs the handler itself opens; a failure
+            // closes the dialog and is thrown again when the test disposes this.
+            form.BeginInvoke(new Action(() =>
+            {
+                try { handle(target); }
+                catch (Exception exception)
+                {
+                    _failure ??= exception;
+                    form.DialogResult = DialogResult.Cancel;
+                }
+            }));
         }
     }
 
@@ -143,5 +159,6 @@ internal sealed class Dialogs : IDisposable
     {
         _timer.Stop();
         _timer.Dispose();
+        if (_failure is not null) ExceptionDispatchInfo.Capture(_failure).Throw();
     }
 }
