@@ -86,7 +86,7 @@ internal static class ReportStockService
         string articulo = Convert.ToString(row["CODIGOARTICULO"], CultureInfo.InvariantCulture)!.TrimEnd(' ');
         if (articulo.Length > 100) throw new InvalidDataException("Código de artículo no válido para consultar existencias.");
         // Example: company 1 with article "A1  " becomes "1:A1", encoded as
-        // "310031003A0041003100". The hex output never contains '|'.
+        // "31003A0041003100". The hex output never contains '|'.
         return Convert.ToHexString(System.Text.Encoding.Unicode.GetBytes($"{empresa}:{articulo}"));
     }
 

@@ -123,18 +123,11 @@ public class UpdateTests
         server.Files[ManifestPath] = Manifest("9.0.0", installer);
         server.Files[InstallerPath] = Encoding.UTF8.GetBytes("#!/bin/sh\necho otro\n");
         var before = Downloads();
-        try
-        {
-            Click(form, "Actualizar programa", dialogs);
-            Assert.Equal("No se puede actualizar el programa: No se ha instalado ninguna actualización.\n\n" +
-                         "El instalador descargado no coincide con su huella SHA-256 publicada. No se ha ejecutado.", dialogs.Last);
-            Assert.Empty(Directory.GetFiles(Downloads().Except(before).Single()));
-            Assert.True(form.Visible);
-        }
-        finally
-        {
-            foreach (var folder in Downloads().Except(before)) Directory.Delete(folder, true);
-        }
+        Click(form, "Actualizar programa", dialogs);
+        Assert.Equal("No se puede actualizar el programa: No se ha instalado ninguna actualización.\n\n" +
+                     "El instalador descargado no coincide con su huella SHA-256 publicada. No se ha ejecutado.", dialogs.Last);
+        Assert.Empty(Downloads().Except(before));
+        Assert.True(form.Visible);
     });
 
     [Theory]
