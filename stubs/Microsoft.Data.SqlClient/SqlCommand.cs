@@ -40,9 +40,11 @@ public sealed class SqlCommand(string cmdText, SqlConnection connection) : IDisp
             command.CommandText = SqliteDialect.Translate(CommandText);
             foreach (SqlParameter parameter in Parameters.Items) command.Parameters.AddWithValue(parameter.ParameterName, parameter.Value);
             using SqliteDataReader reader = command.ExecuteReader();
+            // Read before Load closes the reader; an expression (SUM, COUNT) has no declared type.
+            Type?[] clientTypes = Enumerable.Range(0, reader.FieldCount).Select(ordinal => ClientType(reader.GetDataTypeName(ordinal))).ToArray();
             var rows = new DataTable();
             rows.Load(reader);
-            return new SqlDataReader(rows.CreateDataReader());
+            return new SqlDataReader(WithClientTypes(rows, clientTypes).CreateDataReader());
         }
         // The real client also reports a cancelled or timed-out statement as a SqlException.
         catch (SqliteException exception) when (exception.SqliteErrorCode == Interrupted && linked.IsCancellationRequested)
@@ -56,6 +58,29 @@ public sealed class SqlCommand(string cmdText, SqlConnection connection) : IDisp
             throw new SqlException(exception.Message, exception.SqliteErrorCode, exception);
         }
     }, cancellationToken);
+
+    /// <summary>
+    /// The type the real client gives a column of this declared SQL Server type, where SQLite stores
+    /// it as an integer, text or real; null keeps SQLite's.
+    /// </summary>
+    private static Type? ClientType(string declaredType) => declaredType.ToUpperInvariant() switch
+    {
+        "BIT" => typeof(bool),
+        "DATE" or "DATETIME" or "DATETIME2" or "SMALLDATETIME" => typeof(DateTime),
+        "DECIMAL" or "NUMERIC" or "MONEY" or "SMALLMONEY" => typeof(decimal),
+        _ => null
+    };
+
+    private static DataTable WithClientTypes(DataTable rows, Type?[] clientTypes)
+    {
+        if (clientTypes.All(type => type is null)) return rows;
+        DataTable typed = rows.Clone();
+        for (int ordinal = 0; ordinal < clientTypes.Length; ordinal++)
+            if (clientTypes[ordinal] is { } type) typed.Columns[ordinal].DataType = type;
+        // The typed columns convert each value as it is added.
+        foreach (DataRow row in rows.Rows) typed.Rows.Add(row.ItemArray);
+        return typed;
+    }
 
     public void Dispose() { }
 }

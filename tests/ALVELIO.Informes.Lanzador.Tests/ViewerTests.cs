@@ -69,6 +69,7 @@ public class ViewerTests
         string Codes() => string.Join(",", grid.Rows.Cast<DataGridViewRow>().Select(row => row.Cells["CodigoArticulo"].Value));
 
         Assert.Equal("A1,B2,C3,D4,E5", Codes());
+        Assert.Equal(["No", "No", "Sí", "No", "Sí"], grid.Rows.Cast<DataGridViewRow>().Select(row => row.Cells["Baja"].FormattedValue));
         ClickHeader("Precio");
         Assert.Equal("5 registros · Ordenado por Precio ↑", status.Text);
         Assert.Equal("C3,B2,A1,E5,D4", Codes());
@@ -206,6 +207,7 @@ public class ViewerTests
             Assert.Equal(["Código", "Descripción", "Familia", "Baja", "Alta", "Precio"], Enumerable.Range(1, 6).Select(column => sheet.Cell(4, column).GetString()));
             Assert.Equal(["A1", "B2", "C3", "D4", "E5", ""], Enumerable.Range(5, 6).Select(row => sheet.Cell(row, 1).GetString()));
             Assert.Equal(12.5, sheet.Cell(8, 6).GetDouble());
+            Assert.Equal((XLDataType.DateTime, new DateTime(2020, 1, 1)), (sheet.Cell(5, 5).DataType, sheet.Cell(5, 5).GetDateTime()));
         }
 
         ((TextBox)Ui.Field<Dictionary<string, Control>>(viewer, "_filterControls")["@Texto"]).Text = "ninguno";

@@ -22,7 +22,7 @@ internal sealed class TestDatabase
             INSERT INTO __logins VALUES ('escritor', 'secreto', 'SELECT INSERT UPDATE', 'db_datawriter');
             CREATE TABLE Familias (Codigo TEXT, Nombre TEXT);
             INSERT INTO Familias VALUES ('FER', 'Ferretería'), ('PIN', 'Pinturas'), ('JAR', 'Jardín');
-            CREATE TABLE Articulos (CodigoEmpresa INTEGER, CodigoArticulo TEXT, DescripcionArticulo TEXT, Familia TEXT, Baja INTEGER, FechaAlta TEXT, Precio REAL);
+            CREATE TABLE Articulos (CodigoEmpresa INTEGER, CodigoArticulo TEXT, DescripcionArticulo TEXT, Familia TEXT, Baja BIT, FechaAlta DATETIME, Precio DECIMAL(28, 10));
             INSERT INTO Articulos VALUES
                 (1, 'A1', 'Tornillo M4', 'FER', 0, '2020-01-01 00:00:00', 0.25),
                 (1, 'B2', 'Tuerca M4', 'FER', 0, '2021-06-01 00:00:00', 0.1),
@@ -30,13 +30,13 @@ internal sealed class TestDatabase
                 (1, 'D4', 'Pintura blanca', 'PIN', 0, '2024-02-01 00:00:00', 12.5),
                 (1, 'E5', 'Brocha', 'PIN', 1, '2024-05-01 00:00:00', 3.2),
                 (1, 'F6', 'Tornillo M6', 'FER', 0, '2025-01-01 00:00:00', 0.3);
-            CREATE TABLE Ventas (CodigoEmpresa INTEGER, CodigoArticulo TEXT, DescripcionArticulo TEXT, Cliente TEXT, Fecha TEXT, Unidades REAL, Importe REAL);
+            CREATE TABLE Ventas (CodigoEmpresa INTEGER, CodigoArticulo TEXT, DescripcionArticulo TEXT, Cliente TEXT, Fecha DATETIME, Unidades DECIMAL(28, 10), Importe DECIMAL(28, 10));
             INSERT INTO Ventas VALUES
                 (1, 'A1', 'Tornillo M4', 'Ferretería Sol', '2025-01-10 00:00:00', 10, 25.5),
                 (1, 'A1  ', 'Tornillo M4', 'Obras Norte', '2025-02-11 00:00:00', 5, 12.75),
                 (1, 'B2', 'Tuerca M4', 'Ferretería Sol', '2025-01-15 00:00:00', 20, 8),
                 (1, 'C3', 'Arandela', 'Obras Norte', '2025-03-01 00:00:00', 100, 15);
-            CREATE TABLE Existencias (CodigoEmpresa INTEGER, CodigoArticulo TEXT, StockActual REAL, PteServir REAL, PteRecibir REAL, Virtual REAL);
+            CREATE TABLE Existencias (CodigoEmpresa INTEGER, CodigoArticulo TEXT, StockActual DECIMAL(28, 10), PteServir DECIMAL(28, 10), PteRecibir DECIMAL(28, 10), Virtual DECIMAL(28, 10));
             INSERT INTO Existencias VALUES (1, 'A1', 120, 10, 0, 110), (1, 'B2', 40, 0, 50, 90), (1, 'C3', 500, 20, 0, 480), (1, 'D4', 5, 0, 0, 5);
             """);
         Execute("INSERT INTO __logins VALUES ($name, NULL, 'SELECT', '')", ("$name", Environment.UserName));
