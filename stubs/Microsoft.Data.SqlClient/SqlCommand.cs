@@ -40,11 +40,7 @@ public sealed class SqlCommand(string cmdText, SqlConnection connection) : IDisp
             command.CommandText = SqliteDialect.Translate(CommandText);
             foreach (SqlParameter parameter in Parameters.Items) command.Parameters.AddWithValue(parameter.ParameterName, parameter.Value);
             using SqliteDataReader reader = command.ExecuteReader();
-            // Read before Load closes the reader; an expression (SUM, COUNT) has no declared type.
-            Type?[] clientTypes = Enumerable.Range(0, reader.FieldCount).Select(ordinal => ClientType(reader.GetDataTypeName(ordinal))).ToArray();
-            var rows = new DataTable();
-            rows.Load(reader);
-            return new SqlDataReader(WithClientTypes(rows, clientTypes).CreateDataReader());
+            return new SqlDataReader(Load(reader).CreateDataReader());
         }
         // The real client also reports a cancelled or timed-out statement as a SqlException.
         catch (SqliteException exception) when (exception.SqliteErrorCode == Interrupted && linked.IsCancellationRequested)
@@ -71,15 +67,37 @@ public sealed class SqlCommand(string cmdText, SqlConnection connection) : IDisp
         _ => null
     };
 
-    private static DataTable WithClientTypes(DataTable rows, Type?[] clientTypes)
+    /// <summary>
+    /// Reads every row before the columns are typed: DataTable.Load takes each column's type from
+    /// the first row and converts the rest to it, and SQLite stores a whole number as an integer
+    /// even in a DECIMAL column, so a first 140 would round a later 85.5 to 86.
+    /// </summary>
+    private static DataTable Load(SqliteDataReader reader)
     {
-        if (clientTypes.All(type => type is null)) return rows;
-        DataTable typed = rows.Clone();
+        // An expression (SUM, COUNT) has no declared type; the first row's type is what Load gave.
+        Type?[] clientTypes = Enumerable.Range(0, reader.FieldCount).Select(ordinal => ClientType(reader.GetDataTypeName(ordinal))).ToArray();
+        Type[] firstRowTypes = Enumerable.Range(0, reader.FieldCount).Select(reader.GetFieldType).ToArray();
+        var values = new List<object[]>();
+        while (reader.Read())
+        {
+            var row = new object[reader.FieldCount];
+            reader.GetValues(row);
+            values.Add(row);
+        }
+        var rows = new DataTable();
         for (int ordinal = 0; ordinal < clientTypes.Length; ordinal++)
-            if (clientTypes[ordinal] is { } type) typed.Columns[ordinal].DataType = type;
-        // The typed columns convert each value as it is added.
-        foreach (DataRow row in rows.Rows) typed.Rows.Add(row.ItemArray);
-        return typed;
+        {
+            var stored = values.Select(row => row[ordinal].GetType()).ToList();
+            Type type = clientTypes[ordinal]
+                ?? (stored.Contains(typeof(long)) && stored.Contains(typeof(double)) ? typeof(double) : firstRowTypes[ordinal]);
+            // A repeated name gets a number, as Load names it.
+            string name = reader.GetName(ordinal);
+            for (int suffix = 1; rows.Columns.Contains(name); suffix++) name = reader.GetName(ordinal) + suffix;
+            rows.Columns.Add(name, type);
+        }
+        // The typed columns convert each value SQLite returned as it is added.
+        foreach (object[] row in values) rows.Rows.Add(row);
+        return rows;
     }
 
     public void Dispose() { }

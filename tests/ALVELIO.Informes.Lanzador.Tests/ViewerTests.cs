@@ -20,8 +20,8 @@ public class ViewerTests
         var viewer = Open(scenario, "ventas-cliente", 4);
         var grid = Ui.Field<DataGridView>(viewer, "_grid");
         Assert.Equal(OwnGrouping, Shape(grid));
-        Assert.Equal(33.5, Convert.ToDouble(Row(grid, "Subtotal · Cliente: Ferretería Sol")["Importe"]));
-        Assert.Equal(61.25, Convert.ToDouble(Row(grid, "TOTAL GENERAL")["Importe"]));
+        Assert.Equal(27.75, Convert.ToDouble(Row(grid, "Subtotal · Cliente: Obras Norte")["Importe"]));
+        Assert.Equal(60.75, Convert.ToDouble(Row(grid, "TOTAL GENERAL")["Importe"]));
         Assert.Equal(135.0, Convert.ToDouble(Row(grid, "TOTAL GENERAL")["Unidades"]));
         Assert.False(Ui.Field<BarChartControl>(viewer, "_chart").Visible);
 
@@ -166,7 +166,8 @@ public class ViewerTests
         var left = BarPixels(0, bitmap.Width / 2);
         var right = BarPixels(bitmap.Width / 2, bitmap.Width);
         Assert.True(left > 1000, $"Barra de Ferretería Sol: {left} píxeles");
-        Assert.InRange(right / (double)left, 27.75 / 33.5 - 0.04, 27.75 / 33.5 + 0.04);
+        Assert.InRange(right / (double)left, 27.75 / 33 - 0.04, 27.75 / 33 + 0.04);
+        Assert.Equal([33, 27.75], Rows(Ui.Field<DataGridView>(viewer, "_grid")).Select(row => Convert.ToDouble(row["Importe"])));
     });
 
     [Fact]
@@ -187,9 +188,9 @@ public class ViewerTests
             Assert.Equal("Ventas por cliente", sheet.Cell(1, 1).GetString());
             Assert.Equal(["Cliente", "Artículo", "Unidades", "Importe"], Enumerable.Range(1, 5).Select(column => sheet.Cell(4, column).GetString()).Where(text => text.Length > 0));
             Assert.Equal("Cliente: Ferretería Sol", sheet.Cell(5, 1).GetString());
-            Assert.Equal(("A1", 25.5), (sheet.Cell(6, 2).GetString(), sheet.Cell(6, 4).GetDouble()));
-            Assert.Equal(("Subtotal · Cliente: Ferretería Sol", 33.5), (sheet.Cell(8, 1).GetString(), sheet.Cell(8, 4).GetDouble()));
-            Assert.Equal(("TOTAL GENERAL", 61.25), (sheet.Cell(13, 1).GetString(), sheet.Cell(13, 4).GetDouble()));
+            Assert.Equal(("A1", 25.0), (sheet.Cell(6, 2).GetString(), sheet.Cell(6, 4).GetDouble()));
+            Assert.Equal(("Subtotal · Cliente: Ferretería Sol", 33.0), (sheet.Cell(8, 1).GetString(), sheet.Cell(8, 4).GetDouble()));
+            Assert.Equal(("TOTAL GENERAL", 60.75), (sheet.Cell(13, 1).GetString(), sheet.Cell(13, 4).GetDouble()));
             Assert.True(sheet.Cell(14, 1).IsEmpty());
         }
         var allPath = Path.Combine(scenario.Root, "todas.xlsx");

@@ -32,7 +32,7 @@ internal sealed class TestDatabase
                 (1, 'F6', 'Tornillo M6', 'FER', 0, '2025-01-01 00:00:00', 0.3);
             CREATE TABLE Ventas (CodigoEmpresa INTEGER, CodigoArticulo TEXT, DescripcionArticulo TEXT, Cliente TEXT, Fecha DATETIME, Unidades DECIMAL(28, 10), Importe DECIMAL(28, 10));
             INSERT INTO Ventas VALUES
-                (1, 'A1', 'Tornillo M4', 'Ferretería Sol', '2025-01-10 00:00:00', 10, 25.5),
+                (1, 'A1', 'Tornillo M4', 'Ferretería Sol', '2025-01-10 00:00:00', 10, 25),
                 (1, 'A1  ', 'Tornillo M4', 'Obras Norte', '2025-02-11 00:00:00', 5, 12.75),
                 (1, 'B2', 'Tuerca M4', 'Ferretería Sol', '2025-01-15 00:00:00', 20, 8),
                 (1, 'C3', 'Arandela', 'Obras Norte', '2025-03-01 00:00:00', 100, 15);
