@@ -297,6 +297,8 @@ public sealed class ConfigurationForm : Form
         _saveButton.Enabled = false;
         _resultLabel.ForeColor = StudioTheme.Muted;
         _resultLabel.Text = "Comprobando conexión y permisos...";
+        // Taken before the await, so values edited while the test runs are not the ones tested.
+        var signature = CurrentSignature();
         try
         {
             var check = await _dataService.TestConnectionAsync(ReadSettings());
@@ -322,7 +324,7 @@ public sealed class ConfigurationForm : Form
                 return;
             }
 
-            _testedSignature = CurrentSignature();
+            _testedSignature = signature;
             _saveButton.Enabled = true;
             if (check.HasWritePrivileges)
             {
@@ -356,9 +358,10 @@ public sealed class ConfigurationForm : Form
         }
 
         var newlyAdded = false;
+        var previousSettings = _profile.Conexion;
+        var (previousName, previousErp, previousActiveId) = (_profile.Nombre, _profile.Erp, _config.PerfilActivoId);
         try
         {
-            var previousSettings = _profile.Conexion;
             var settings = ReadSettings();
             var erp = ReadErp();
             if (erp == ErpProduct.Unconfigured) throw new InvalidDataException("Seleccione Sage 50 o Sage 200.");
@@ -397,9 +400,12 @@ public sealed class ConfigurationForm : Form
         }
         catch (Exception ex)
         {
-            // A new profile added to the list is taken out again on failure, so the in-memory
-            // configuration does not keep an entry that was never saved.
+            // A new profile added to the list is taken out again on failure, and the profile and
+            // active id get back their values, so the in-memory configuration keeps nothing that
+            // was never saved.
             if (newlyAdded) _config.Perfiles.Remove(_profile);
+            (_profile.Nombre, _profile.Erp, _profile.Conexion, _config.PerfilActivoId) = (previousName, previousErp, previousSettings, previousActiveId);
+            _config.SyncLegacyFromActiveProfile();
             MessageBox.Show(ex.Message, "No se puede guardar", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
     }

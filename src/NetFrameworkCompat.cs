@@ -77,9 +77,6 @@ namespace ALVELIO.Informes.Lanzador
             return result.Append(text, start, text.Length - start).ToString();
         }
 
-        public static IEnumerable<TResult> Select<TResult>(this MatchCollection matches, Func<Match, TResult> selector) =>
-            matches.Cast<Match>().Select(selector);
-
         extension(Path)
         {
             public static string GetFullPath(string path, string basePath) => Path.GetFullPath(Path.Combine(basePath, path));
@@ -164,6 +161,5 @@ namespace ALVELIO.Informes.Lanzador.Services
         private static partial Regex ForbiddenSqlRegex() => NetFrameworkCompat.GeneratedRegex(typeof(SqlSafetyValidator));
         private static partial Regex FromSubqueryRegex() => NetFrameworkCompat.GeneratedRegex(typeof(SqlSafetyValidator));
         private static partial Regex TableValuedFunctionRegex() => NetFrameworkCompat.GeneratedRegex(typeof(SqlSafetyValidator));
-        private static partial Regex TableReferenceRegex() => NetFrameworkCompat.GeneratedRegex(typeof(SqlSafetyValidator));
     }
 }

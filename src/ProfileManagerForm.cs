@@ -259,10 +259,10 @@ public sealed class ProfileManagerForm : Form
         var oldIndex = _config.Perfiles.IndexOf(profile);
         var previousActiveId = _config.PerfilActivoId;
         _config.Perfiles.Remove(profile);
-        // When the active profile is deleted, the first remaining profile becomes active, whatever
-        // its ERP.
+        // When the active profile is deleted, the first remaining profile of the licensed ERP
+        // becomes active, or the first remaining profile when that ERP has none left.
         if (profile.Id.Equals(previousActiveId, StringComparison.OrdinalIgnoreCase))
-            _config.PerfilActivoId = _config.Perfiles[0].Id;
+            _config.PerfilActivoId = (_config.Perfiles.FirstOrDefault(item => item.Erp == _licensedErp) ?? _config.Perfiles[0]).Id;
         try
         {
             _config.SyncLegacyFromActiveProfile();

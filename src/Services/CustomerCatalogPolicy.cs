@@ -13,7 +13,7 @@ internal static class CustomerCatalogPolicy
 
         // A version that cannot be parsed is rejected in the same way as one below 1.2.0.
         if (erp != ErpProduct.Sage200 ||
-            !Version.TryParse(catalog.Version, out var version) || version < new Version(1, 2, 0) ||
+            !Version.TryParse(catalog.Version, out var version) || version < new Version(1, 2) ||
             catalog.Informes.Any(report => report.Filtros.Any(filter => filter.Parametro.Equals("@Empresa", StringComparison.OrdinalIgnoreCase)) ||
                 report.Consulta.Contains("@Empresa", StringComparison.OrdinalIgnoreCase) ||
                 report.Filtros.Any(filter => filter.Opciones?.Consulta.Contains("@Empresa", StringComparison.OrdinalIgnoreCase) == true))) throw new InvalidDataException("Actualice el catálogo de Ixrilix: se requiere la versión restringida a empresa 16, sin selector de empresa.");
@@ -74,6 +74,14 @@ internal static class CustomerCatalogPolicy
             // Visiting the children lets nested query specifications be counted and checked too.
             base.ExplicitVisit(node);
         }
+
+        /// <summary>
+        /// A procedure call or data change beside the SELECT would run unchecked.
+        /// </summary>
+        public override void Visit(TSqlStatement node)
+        {
+            if (node is not SelectStatement) Valid = false;
+        }
     }
 
     private sealed class SourceVisitor : TSqlFragmentVisitor
@@ -94,6 +102,15 @@ internal static class CustomerCatalogPolicy
         /// Derived tables are rejected outright, and their inner tables are not traversed.
         /// </summary>
         public override void ExplicitVisit(QueryDerivedTable node) => Unsupported = true;
+
+        /// <summary>
+        /// Any other source but a join, such as a table-valued or rowset function or a table
+        /// variable, cannot be checked for CodigoEmpresa. Named tables have their own visit.
+        /// </summary>
+        public override void Visit(TableReference node)
+        {
+            if (node is not JoinTableReference and not JoinParenthesisTableReference) Unsupported = true;
+        }
 
         public override void ExplicitVisit(QualifiedJoin node)
         {

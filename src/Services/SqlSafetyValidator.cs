@@ -39,9 +39,12 @@ public static partial class SqlSafetyValidator
             || fragment.ScriptTokenStream.Count(token => token.TokenType == TSqlTokenType.Select) != 1) throw Rejected();
 
         var allowed = allowedTables.Select(NormalizeTableName).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        // Table names come from the text after FROM or JOIN with brackets removed;
-        // "[dbo].[Ventas]" becomes "dbo.Ventas".
-        var tables = TableReferenceRegex().Matches(sql).Select(match => NormalizeTableName(match.Groups[1].Value)).ToList();
+        // Table names come from the parsed query, so a table after a comma or a bracketed name
+        // with spaces is checked too; "[dbo].[Ventas]" becomes "dbo.Ventas".
+        var sources = new TableVisitor();
+        fragment.Accept(sources);
+        if (sources.FunctionSource) throw Rejected();
+        var tables = sources.Tables;
         if (tables.Count == 0) throw new InvalidDataException("La consulta no contiene una tabla reconocible.");
         string? rejected = tables.FirstOrDefault(table => !IsAllowedTable(table, allowed));
         if (rejected is not null) throw new InvalidDataException($"La tabla '{rejected}' no está autorizada en la configuración local.");
@@ -77,11 +80,22 @@ public static partial class SqlSafetyValidator
     [GeneratedRegex(@"\b(?:FROM|JOIN)\s*\(", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex FromSubqueryRegex();
     /// <summary>
-    /// Rejects table-valued function calls such as "FROM dbo.f(", which the table list would
-    /// otherwise read as the table "dbo.f".
+    /// Rejects table-valued function calls such as "FROM dbo.f(" before parsing; one after a comma
+    /// is found by <see cref="TableVisitor"/>.
     /// </summary>
     [GeneratedRegex(@"\b(?:FROM|JOIN)\s+(?:\[[A-Za-z0-9_]+\]|[A-Za-z0-9_]+)(?:\.(?:\[[A-Za-z0-9_]+\]|[A-Za-z0-9_]+)){0,2}\s*\(", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex TableValuedFunctionRegex();
-    [GeneratedRegex(@"\b(?:FROM|JOIN)\s+((?:\[[A-Za-z0-9_]+\]|[A-Za-z0-9_]+)(?:\.(?:\[[A-Za-z0-9_]+\]|[A-Za-z0-9_]+)){0,2})", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-    private static partial Regex TableReferenceRegex();
+
+    private sealed class TableVisitor : TSqlFragmentVisitor
+    {
+        public List<string> Tables { get; } = [];
+        /// <summary>
+        /// A table-valued function reads tables that the allow-list cannot see.
+        /// </summary>
+        public bool FunctionSource { get; private set; }
+
+        public override void ExplicitVisit(NamedTableReference node) =>
+            Tables.Add(string.Join(".", node.SchemaObject.Identifiers.Select(identifier => identifier.Value)));
+        public override void ExplicitVisit(SchemaObjectFunctionTableReference node) => FunctionSource = true;
+    }
 }

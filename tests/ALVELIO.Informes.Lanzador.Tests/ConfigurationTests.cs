@@ -35,6 +35,15 @@ public class ConfigurationTests
             Assert.False(save.Enabled);
             Assert.Equal("Hay cambios pendientes. Pruebe de nuevo la conexión antes de guardar.", Ui.Field<Label>(form, "_resultLabel").Text);
 
+            // A value edited while the test runs is not the one tested, so Save refuses it.
+            var test = Ui.Button<StudioButton>(form, "Probar conexión");
+            test.PerformClick();
+            password.Text = "mala";
+            Ui.WaitUntil(() => test.Enabled);
+            save.PerformClick();
+            Assert.Equal("Hay cambios pendientes. Pruebe de nuevo la conexión antes de guardar.", Ui.Field<Label>(form, "_resultLabel").Text);
+            password.Text = "secreto";
+
             TestConnection(form);
             save.PerformClick();
         });
@@ -114,7 +123,7 @@ public class ConfigurationTests
             Ui.Button<StudioButton>(manager, "Eliminar").PerformClick();
             Assert.Equal(["Eliminar perfil: ¿Quieres eliminar el perfil 'Oficina'?\n\nNo se modificará ninguna base de datos."], dialogs.Messages);
             Assert.Equal(["Tienda", "Almacén"], Saved().Perfiles.Select(profile => profile.Nombre));
-            Assert.Equal("Tienda", Saved().PerfilActivo!.Nombre);
+            Assert.Equal("Almacén", Saved().PerfilActivo!.Nombre);
             Assert.Equal(["Almacén"], Names(grid));
             Ui.Button<StudioButton>(manager, "Cerrar").PerformClick();
         });

@@ -168,6 +168,9 @@ public class ReportDataTests
     [InlineData("SELECT TOP 10 Codigo FROM dbo.Clientes", "dbo.Articulos", "'dbo.Clientes' no está autorizada")]
     [InlineData("SELECT TOP 10 Codigo FROM S200.dbo.Articulos", "dbo.*", "'S200.dbo.Articulos' no está autorizada")]
     [InlineData("SELECT TOP 10 Codigo FROM Articulos", "dbo.*", "'Articulos' no está autorizada")]
+    [InlineData("SELECT TOP 10 a.Codigo FROM dbo.Articulos a, dbo.Clientes c", "dbo.Articulos", "'dbo.Clientes' no está autorizada")]
+    [InlineData("SELECT TOP 10 a.Codigo FROM dbo.Articulos a JOIN [dbo].[Lineas Venta] l ON l.Codigo = a.Codigo", "dbo.Articulos", "'dbo.Lineas Venta' no está autorizada")]
+    [InlineData("SELECT TOP 10 a.Codigo FROM dbo.Articulos a, dbo.Existencias(16) e", "dbo.*", "rechazada")]
     public void Validator_AcceptsPlainSelects_AndRefusesEverythingElse(string sql, string allowed, string? refusal)
     {
         var error = Record.Exception(() => SqlSafetyValidator.Validate(sql, [allowed]));

@@ -168,6 +168,8 @@ public class UpdateTests
     [InlineData("LUCKY", ErpProduct.Sage200, "1.2.0", " LEFT JOIN dbo.Ventas v ON a.CodigoEmpresa = v.CodigoEmpresa WHERE a.CodigoEmpresa = 16", null)]
     [InlineData("LUCKY", ErpProduct.Sage200, "1.2.0", " LEFT JOIN dbo.Ventas v ON a.CodigoEmpresa = v.CodigoEmpresa WHERE v.CodigoEmpresa = 16", "Todas")]
     [InlineData("LUCKY", ErpProduct.Sage200, "1.2.0", "options", "Todas")]
+    [InlineData("LUCKY", ErpProduct.Sage200, "1.2.0", ", dbo.Existencias(16) e WHERE a.CodigoEmpresa = 16", "Todas")]
+    [InlineData("LUCKY", ErpProduct.Sage200, "1.2.0", " WHERE a.CodigoEmpresa = 16 EXEC dbo.Recalcular", "Todas")]
     public void CustomerCatalogPolicy_RestrictsLuckyToCompany16(string code, ErpProduct erp, string version, string sql, string? expected)
     {
         var options = sql == "options";
