@@ -14,7 +14,7 @@ public sealed class ConfigurationForm : Form
     private readonly bool _isNew;
     private readonly bool _wasActive;
     private readonly StudioProfilePicker _erpBox;
-    private readonly TextBox _clientBox;
+    private readonly TextBox _profileNameBox;
     private readonly TextBox _serverBox;
     private readonly TextBox _databaseBox;
     private readonly StudioProfilePicker _authenticationBox;
@@ -95,7 +95,7 @@ public sealed class ConfigurationForm : Form
             _erpBox.Enabled = false;
         }
         AddRow(table, 0, "Producto Sage *", _erpBox);
-        _clientBox = AddTextField(table, 1, "Nombre del perfil *", profile.Nombre);
+        _profileNameBox = AddTextField(table, 1, "Nombre del perfil *", profile.Nombre);
         _serverBox = AddTextField(table, 2, "Servidor / instancia *", profile.Conexion.Servidor);
         _databaseBox = AddTextField(table, 3, "Base de datos *", profile.Conexion.BaseDatos);
         _authenticationBox = new StudioProfilePicker { HeaderStyle = false, AccessibleName = "Autenticación", Dock = DockStyle.Fill, Margin = new Padding(3, 5, 3, 5) };
@@ -121,7 +121,7 @@ public sealed class ConfigurationForm : Form
 
         // The text of the check boxes and pickers never changes, so the separate handlers below
         // are what invalidate the test for those controls.
-        foreach (Control control in new Control[] { _erpBox, _clientBox, _serverBox, _databaseBox, _authenticationBox, _sqlUserBox, _sqlPasswordBox, _rememberSqlPasswordBox, _timeoutBox, _encryptBox, _trustCertificateBox })
+        foreach (Control control in new Control[] { _erpBox, _profileNameBox, _serverBox, _databaseBox, _authenticationBox, _sqlUserBox, _sqlPasswordBox, _rememberSqlPasswordBox, _timeoutBox, _encryptBox, _trustCertificateBox })
         {
             control.TextChanged += (_, _) => InvalidateTest();
         }
@@ -365,9 +365,9 @@ public sealed class ConfigurationForm : Form
             var settings = ReadSettings();
             var erp = ReadErp();
             if (erp == ErpProduct.Unconfigured) throw new InvalidDataException("Seleccione Sage 50 o Sage 200.");
-            if (string.IsNullOrWhiteSpace(_clientBox.Text)) throw new InvalidDataException("Indique un nombre para el perfil.");
+            if (string.IsNullOrWhiteSpace(_profileNameBox.Text)) throw new InvalidDataException("Indique un nombre para el perfil.");
 
-            _profile.Nombre = _clientBox.Text.Trim();
+            _profile.Nombre = _profileNameBox.Text.Trim();
             _profile.Erp = erp;
             // The credential is stored before the profile takes the new settings. If storing it
             // throws, the configuration file is not written.

@@ -24,7 +24,7 @@ public sealed class MainForm : Form
     private readonly StudioScrollBar _browserScrollBar;
     private readonly Label _statusLabel;
     private readonly ContextMenuStrip _settingsMenu;
-    private readonly ToolTip _settingsToolTip;
+    private readonly ToolTip _toolTip;
     private readonly ToolStripMenuItem _licenseMenuItem;
     private readonly ReportBrowserPreferencesService _preferencesService;
     private readonly AppearancePreferencesService _appearanceService;
@@ -198,8 +198,8 @@ public sealed class MainForm : Form
         settingsButton.Click += (_, _) => _settingsMenu.Show(
             settingsButton,
             new Point(settingsButton.Width - _settingsMenu.PreferredSize.Width, settingsButton.Height));
-        _settingsToolTip = new ToolTip();
-        _settingsToolTip.SetToolTip(settingsButton, "Configuración y actualizaciones");
+        _toolTip = new ToolTip();
+        _toolTip.SetToolTip(settingsButton, "Configuración y actualizaciones");
 
         var settingsArea = new TableLayoutPanel
         {
@@ -382,7 +382,7 @@ public sealed class MainForm : Form
         Disposed += (_, _) =>
         {
             _settingsMenu.Dispose();
-            _settingsToolTip.Dispose();
+            _toolTip.Dispose();
         };
         // Deferred so the rebuild runs after the form has finished rescaling and S() and the
         // widths reflect the new DPI.
@@ -478,7 +478,7 @@ public sealed class MainForm : Form
             _currentConfig = effective;
             BindProfileSelector(effective);
             _clientLabel.Text = effective.Cliente;
-            _settingsToolTip.SetToolTip(_clientLabel, $"{effective.Subtitulo} · {effective.Erp.DisplayName()}");
+            _toolTip.SetToolTip(_clientLabel, $"{effective.Subtitulo} · {effective.Erp.DisplayName()}");
             _databaseSettings = effective.PerfilActivo?.Conexion ?? new DatabaseSettings();
             // Only active reports are shown, in their configured order.
             _reports = effective.Informes.Where(x => x.Activo).OrderBy(x => x.Orden).ToList();
@@ -500,7 +500,7 @@ public sealed class MainForm : Form
         }
     }
 
-    private void UpdateHeaderIntro(TableLayoutPanel copy)
+    private void UpdateHeaderIntro(TableLayoutPanel headingLayout)
     {
         var motion = _studioHeader.IntroProgress;
         // At progress 0 the heading sits S(4) pixels lower and reaches its final place at progress
@@ -508,7 +508,7 @@ public sealed class MainForm : Form
         // pixels and the rows keep their height. The text goes from 65% to 100% of its target
         // colour.
         var rise = (int)Math.Round(S(4) * (1F - motion));
-        copy.Padding = new Padding(S(22), S(16) + rise, S(8), S(13) - rise);
+        headingLayout.Padding = new Padding(S(22), S(16) + rise, S(8), S(13) - rise);
         var fade = 0.65F + 0.35F * motion;
         _clientLabel.ForeColor = BlendHeaderText(Color.White, fade);
         _brandLabel.ForeColor = BlendHeaderText(Color.FromArgb(197, 210, 228), fade);
@@ -588,7 +588,7 @@ public sealed class MainForm : Form
             button.AccessibleDescription = selected
                 ? "Vista seleccionada"
                 : "Cambiar a esta vista";
-            _settingsToolTip.SetToolTip(button, selected
+            _toolTip.SetToolTip(button, selected
                 ? "Vista seleccionada"
                 : "Mostrar como " + button.Text.ToLowerInvariant());
         }
@@ -1173,7 +1173,7 @@ public sealed class MainForm : Form
         var fullStatus = string.IsNullOrWhiteSpace(_catalogStatus)
             ? licenseLine
             : _catalogStatus + "  ·  " + licenseLine;
-        _settingsToolTip.SetToolTip(_statusLabel, fullStatus);
+        _toolTip.SetToolTip(_statusLabel, fullStatus);
         _statusLabel.Text = fullStatus;
     }
 

@@ -77,11 +77,11 @@ internal sealed class ReportGroupingForm : Form
         var buttons = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Margin = Padding.Empty };
         buttons.ColumnStyles.Add(new(SizeType.Percent, 100));
         buttons.ColumnStyles.Add(new(SizeType.AutoSize));
-        var reports = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Margin = Padding.Empty };
+        var presetButtons = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Margin = Padding.Empty };
         // This sets an empty custom grouping rather than the original one, so SelectedLevels
         // returns an empty list, not null.
-        reports.Controls.Add(Button("Sin agrupar", () => SetLevels([], false), 102));
-        reports.Controls.Add(Button("Restablecer original", () => SetLevels(ReportGrouping.OriginalLevels(_report), true), 154));
+        presetButtons.Controls.Add(Button("Sin agrupar", () => SetLevels([], false), 102));
+        presetButtons.Controls.Add(Button("Restablecer original", () => SetLevels(ReportGrouping.OriginalLevels(_report), true), 154));
         var actions = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = Padding.Empty };
         var cancel = Button("Cancelar", () => { DialogResult = DialogResult.Cancel; Close(); }, 90);
         // Setting DialogResult on the button also makes Escape and this button close the dialog as
@@ -90,7 +90,7 @@ internal sealed class ReportGroupingForm : Form
         var apply = Button("Aplicar", () => { DialogResult = DialogResult.OK; Close(); }, 90);
         ((StudioButton)apply).Primary = true; apply.BackColor = StudioTheme.Primary; apply.ForeColor = StudioTheme.PrimaryText;
         actions.Controls.AddRange([cancel, apply]);
-        buttons.Controls.Add(reports, 0, 0); buttons.Controls.Add(actions, 1, 0);
+        buttons.Controls.Add(presetButtons, 0, 0); buttons.Controls.Add(actions, 1, 0);
         layout.Controls.Add(buttons, 0, 4);
         Controls.Add(layout);
         AcceptButton = apply; CancelButton = cancel;

@@ -960,11 +960,11 @@ public sealed class ReportViewerForm : Form
         SetBusy(true);
         var stage = "Validando filtros y licencia";
         var execution = Guid.NewGuid();
-        var timer = Stopwatch.StartNew();
-        void Write(string outcome, int? sqlNumber = null) => _loadDiagnostics?.Write(execution, _report.Id, stage, timer.ElapsedMilliseconds, outcome, sqlNumber);
+        var stopwatch = Stopwatch.StartNew();
+        void Write(string outcome, int? sqlNumber = null) => _loadDiagnostics?.Write(execution, _report.Id, stage, stopwatch.ElapsedMilliseconds, outcome, sqlNumber);
         // Each call logs the stage just ended as "ok" with its own elapsed time, then restarts the
-        // timer for the next stage.
-        void StartStage(string text) { Write("ok"); timer.Restart(); stage = text; _statusLabel.Text = text + "..."; }
+        // stopwatch for the next stage.
+        void StartStage(string text) { Write("ok"); stopwatch.Restart(); stage = text; _statusLabel.Text = text + "..."; }
         try
         {
             // The licence is checked before the session opens, again before the report query, and
@@ -1229,13 +1229,13 @@ public sealed class ReportViewerForm : Form
         if (rowType is "subtotal" or "total" or "existencias")
         {
             var totals = (rowType == "existencias" ? ReportStockService.Fields : _report.Presentacion.Totales.Select(total => total.Campo)).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            var totalColumns = (from DataGridViewColumn column in _grid.Columns
+            var totalColumnLefts = (from DataGridViewColumn column in _grid.Columns
                                 where column.Visible && totals.Contains(column.DataPropertyName)
                                 let bounds = _grid.GetColumnDisplayRectangle(column.Index, false)
                                 where bounds.Width > 0
                                 select bounds.Left).ToArray();
             // The band ends at the left edge of the leftmost visible totals or stock column.
-            if (totalColumns.Length > 0) availableWidth = Math.Min(availableWidth, totalColumns.Min());
+            if (totalColumnLefts.Length > 0) availableWidth = Math.Min(availableWidth, totalColumnLefts.Min());
         }
         // The text is inset 8 px on each side, so bands of 16 px or less are skipped.
         if (availableWidth <= 16) return;

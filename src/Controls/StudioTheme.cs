@@ -282,7 +282,7 @@ internal static class StudioTheme
             }
             foreach (Control child in control.Controls) ApplyControl(child, colors, header);
             // Runs after the picker's children have been recoloured.
-            if (control is StudioDatePicker studio) studio.RefreshAppearance();
+            if (control is StudioDatePicker datePicker) datePicker.RefreshAppearance();
             control.Invalidate();
         }
     }

@@ -282,12 +282,12 @@ public sealed partial class CatalogUpdateService
     {
         var builder = new UriBuilder(catalogUri);
         var catalogPath = catalogUri.AbsolutePath;
-        var catalogFileName = "catalogo.json".Length;
+        var catalogFileNameLength = "catalogo.json".Length;
         // Drops the 13 characters of "catalogo.json" from the path end and appends the signature
         // name, e.g. "/INFORMES/SAGE50/CLIENTES/X1/catalogo.json" becomes
         // "/INFORMES/SAGE50/CLIENTES/X1/catalogo.sig.json". The result is checked again against
         // the allowed layout.
-        builder.Path = catalogPath[..^catalogFileName] + "catalogo.sig.json";
+        builder.Path = catalogPath[..^catalogFileNameLength] + "catalogo.sig.json";
         var signatureUri = builder.Uri;
         if (!IsAllowedCatalogPath(signatureUri.AbsolutePath, allowSignature: true)) throw new InvalidOperationException("La URL de firma no pertenece al catálogo HTTPS autorizado.");
         return signatureUri;

@@ -67,8 +67,8 @@ internal static class CustomerCatalogPolicy
                 // table, never back. With FROM A a LEFT JOIN B b ON a.CodigoEmpresa =
                 // b.CodigoEmpresa, the condition WHERE a.CodigoEmpresa = 16 covers both tables,
                 // but WHERE b.CodigoEmpresa = 16 leaves a unrestricted.
-                foreach (var (optional, required) in sources.OptionalEdges)
-                    if (restricted.Contains(optional)) changed |= restricted.Add(required);
+                foreach (var (preserved, joined) in sources.OptionalEdges)
+                    if (restricted.Contains(preserved)) changed |= restricted.Add(joined);
             } while (changed);
             if (sources.Aliases.Any(alias => !restricted.Contains(alias))) Valid = false;
             // Visiting the children lets nested query specifications be counted and checked too.
@@ -88,7 +88,7 @@ internal static class CustomerCatalogPolicy
     {
         public HashSet<string> Aliases { get; } = new(StringComparer.OrdinalIgnoreCase);
         public List<(string Left, string Right)> Edges { get; } = new();
-        public List<(string Optional, string Required)> OptionalEdges { get; } = new();
+        public List<(string Preserved, string Joined)> OptionalEdges { get; } = new();
         public bool Unsupported { get; private set; }
 
         public override void ExplicitVisit(NamedTableReference node)
@@ -121,9 +121,9 @@ internal static class CustomerCatalogPolicy
                 var left = new SourceVisitor();
                 node.FirstTableReference.Accept(left);
                 var rightAlias = secondTable.Alias?.Value ?? secondTable.SchemaObject.BaseIdentifier.Value;
-                var right = new SourceVisitor();
-                right.CollectEdges(node.SearchCondition);
-                foreach (var edge in right.Edges)
+                var joinCondition = new SourceVisitor();
+                joinCondition.CollectEdges(node.SearchCondition);
+                foreach (var edge in joinCondition.Edges)
                 {
                     if (left.Aliases.Contains(edge.Left) && edge.Right.Equals(rightAlias, StringComparison.OrdinalIgnoreCase)) OptionalEdges.Add((edge.Left, edge.Right));
                     if (left.Aliases.Contains(edge.Right) && edge.Left.Equals(rightAlias, StringComparison.OrdinalIgnoreCase)) OptionalEdges.Add((edge.Right, edge.Left));

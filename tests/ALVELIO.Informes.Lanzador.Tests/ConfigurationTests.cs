@@ -107,7 +107,7 @@ public class ConfigurationTests
             Select(grid, "Central");
             dialogs.On<ConfigurationForm>(form =>
             {
-                Assert.Equal("Central", Ui.Field<TextBox>(form, "_clientBox").Text);
+                Assert.Equal("Central", Ui.Field<TextBox>(form, "_profileNameBox").Text);
                 Fill(form, "Oficina", scenario.Database.Settings());
                 TestConnection(form);
                 Ui.Button<StudioButton>(form, "Guardar").PerformClick();
@@ -271,7 +271,7 @@ public class ConfigurationTests
 
     private static void Fill(ConfigurationForm form, string name, DatabaseSettings settings, bool remember = false)
     {
-        Ui.Field<TextBox>(form, "_clientBox").Text = name;
+        Ui.Field<TextBox>(form, "_profileNameBox").Text = name;
         Ui.Field<TextBox>(form, "_serverBox").Text = settings.Servidor;
         Ui.Field<TextBox>(form, "_databaseBox").Text = settings.BaseDatos;
         Ui.Field<StudioProfilePicker>(form, "_authenticationBox").SelectedIndex = settings.AutenticacionWindows ? 0 : 1;

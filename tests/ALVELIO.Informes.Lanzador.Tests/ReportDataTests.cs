@@ -78,7 +78,7 @@ public class ReportDataTests
         var firstRun = Log(scenario).Take(5).ToList();
         Assert.Equal(["Validando filtros y licencia", "Conectando con SQL Server", "Cargando filtro «Familia»", "Ejecutando la consulta del informe", "Preparando resultados"],
             firstRun.Select(line => line.Stage));
-        Assert.All(firstRun, line => Assert.Equal(("ok", (int?)null), (line.Outcome, line.Sql)));
+        Assert.All(firstRun, line => Assert.Equal(("ok", (int?)null), (line.Outcome, line.SqlNumber)));
     });
 
     [Fact]
@@ -290,7 +290,7 @@ public class ReportDataTests
         return table;
     }
 
-    private static List<(string Stage, string Outcome, int? Sql)> Log(Scenario scenario) =>
+    private static List<(string Stage, string Outcome, int? SqlNumber)> Log(Scenario scenario) =>
         File.ReadAllLines(Path.Combine(scenario.Config.DataDirectory, "Diagnostico", "cargas.jsonl")).Select(line => JsonDocument.Parse(line).RootElement)
             .Select(line => (line.GetProperty("Stage").GetString()!, line.GetProperty("Outcome").GetString()!,
                 line.GetProperty("SqlNumber").ValueKind == JsonValueKind.Null ? (int?)null : line.GetProperty("SqlNumber").GetInt32())).ToList();

@@ -207,7 +207,7 @@ public class UpdateTests
         switch (kind)
         {
             case "schema": document["schemaVersion"] = 2; break;
-            case "short hash": document["sha256"] = TestCatalog.Hex(content)[1..]; break;
+            case "short hash": document["sha256"] = TestCatalog.Sha256Hex(content)[1..]; break;
             case "untrusted key": document["keyId"] = "otra-clave"; break;
             case "version edited": document["catalogVersion"] = "1.0.1"; break;
             case "other kind": document["catalogKind"] = "GENERAL"; break;
@@ -260,7 +260,7 @@ public class UpdateTests
     {
         version,
         instalador = "https://catalog-updates.example" + InstallerPath,
-        sha256 = TestCatalog.Hex(installer).ToLowerInvariant(),
+        sha256 = TestCatalog.Sha256Hex(installer).ToLowerInvariant(),
         notas = new[] { "Mejoras" }
     }));
 

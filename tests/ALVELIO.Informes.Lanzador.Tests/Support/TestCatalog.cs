@@ -135,7 +135,7 @@ internal static class TestCatalog
     /// <summary>catalogo.sig.json for the content, signed for the given ERP, customer and version.</summary>
     public static byte[] Signature(byte[] content, string version = "1.0.0", string customer = "CLIENTEDEMO", string erp = "SAGE200")
     {
-        var sha256 = Hex(content);
+        var sha256 = Sha256Hex(content);
         var payload = CatalogSignatureContract.CreatePayload(erp, "CUSTOMER", customer, version, sha256);
         return Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new
         {
@@ -150,7 +150,7 @@ internal static class TestCatalog
         }));
     }
 
-    public static string Hex(byte[] content)
+    public static string Sha256Hex(byte[] content)
     {
         using var sha256 = SHA256.Create();
         return BitConverter.ToString(sha256.ComputeHash(content)).Replace("-", string.Empty);
