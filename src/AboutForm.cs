@@ -39,12 +39,12 @@ internal sealed class AboutForm : Form
         headerLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150));
         headerLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 19));
         headerLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-        headerLayout.Controls.Add(new Label { Text = "ACERCA DE", ForeColor = Color.FromArgb(197, 210, 228), Dock = DockStyle.Fill, Font = new Font("Segoe UI Semibold", 8.5F), Margin = Padding.Empty }, 0, 0);
+        headerLayout.Controls.Add(new Label { Text = "ACERCA DE", ForeColor = StudioTheme.HeaderMuted, Dock = DockStyle.Fill, Font = new Font("Segoe UI Semibold", 8.5F), Margin = Padding.Empty }, 0, 0);
         headerLayout.Controls.Add(new Label { Text = "ALVELIO Informes", ForeColor = Color.White, Dock = DockStyle.Fill, Font = new Font("Segoe UI Semibold", 17F), Margin = Padding.Empty }, 0, 1);
         var version = new Label
         {
             Text = $"Versión {info.Version}{Environment.NewLine}Windows {info.Architecture}",
-            ForeColor = Color.FromArgb(197, 210, 228), Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleRight, Margin = Padding.Empty, AutoEllipsis = true
+            ForeColor = StudioTheme.HeaderMuted, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleRight, Margin = Padding.Empty, AutoEllipsis = true
         };
         headerLayout.Controls.Add(version, 1, 0);
         // The version text spans both header rows in the fixed 150-pixel right column.

@@ -511,11 +511,11 @@ public sealed class MainForm : Form
         headingLayout.Padding = new Padding(S(22), S(16) + rise, S(8), S(13) - rise);
         var fade = 0.65F + 0.35F * motion;
         _clientLabel.ForeColor = BlendHeaderText(Color.White, fade);
-        _brandLabel.ForeColor = BlendHeaderText(Color.FromArgb(197, 210, 228), fade);
+        _brandLabel.ForeColor = BlendHeaderText(StudioTheme.HeaderMuted, fade);
     }
 
     /// <summary>
-    /// Mixes each channel linearly from the fixed colour (20, 43, 73) towards the target; fraction
+    /// Mixes each channel linearly from the header colour (20, 43, 73) towards the target; fraction
     /// 1 returns the target. Example: white at 0.65 gives red 20 + 235 * 0.65 = 172.75, rounded to
     /// 173.
     /// </summary>
@@ -524,9 +524,9 @@ public sealed class MainForm : Form
         int Mix(int background, int foreground, float amount) =>
             (int)Math.Round(background + (foreground - background) * amount);
         return Color.FromArgb(
-            Mix(20, target.R, fraction),
-            Mix(43, target.G, fraction),
-            Mix(73, target.B, fraction));
+            Mix(StudioTheme.Header.R, target.R, fraction),
+            Mix(StudioTheme.Header.G, target.G, fraction),
+            Mix(StudioTheme.Header.B, target.B, fraction));
     }
 
     private StudioButton CreateViewButton(string text, ReportBrowserViewMode mode)

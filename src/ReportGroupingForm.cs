@@ -130,7 +130,7 @@ internal sealed class ReportGroupingForm : Form
     {
         // The five-level cap is checked here and in UpdateActions, so a double-click cannot exceed
         // it while the button is disabled.
-        if (_available.SelectedItem is not Level item || _selected.Items.Count >= 5) return;
+        if (_available.SelectedItem is not Level item || _selected.Items.Count >= ReportGrouping.MaximumLevels) return;
         _selected.Items.Add(item);
         _selected.SelectedIndex = _selected.Items.Count - 1;
         _useOriginal = false;
@@ -163,7 +163,7 @@ internal sealed class ReportGroupingForm : Form
     }
     private void UpdateActions()
     {
-        _add.Enabled = _available.SelectedIndex >= 0 && _selected.Items.Count < 5; _remove.Enabled = _selected.SelectedIndex >= 0;
+        _add.Enabled = _available.SelectedIndex >= 0 && _selected.Items.Count < ReportGrouping.MaximumLevels; _remove.Enabled = _selected.SelectedIndex >= 0;
         _up.Enabled = _selected.SelectedIndex > 0; _down.Enabled = _selected.SelectedIndex >= 0 && _selected.SelectedIndex < _selected.Items.Count - 1;
         _summary.Text = _selected.Items.Count == 0 ? "Sin agrupar · se conservan los totales del informe" : string.Join(" → ", _selected.Items.Cast<Level>().Select(item => item.Title));
     }

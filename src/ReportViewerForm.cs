@@ -1168,12 +1168,12 @@ public sealed class ReportViewerForm : Form
         style.SelectionForeColor = StudioTheme.Text;
         // Grouped tables carry the __ALVELIO_ROW_TYPE and __ALVELIO_ROW_LABEL marker columns.
         // Tables without them are formatted as plain data rows.
-        if (e.RowIndex >= 0 && _grid.Rows[e.RowIndex].DataBoundItem is DataRowView row && row.DataView?.Table is { } table && table.Columns.Contains("__ALVELIO_ROW_TYPE"))
+        if (e.RowIndex >= 0 && _grid.Rows[e.RowIndex].DataBoundItem is DataRowView row && row.DataView?.Table is { } table && table.Columns.Contains(MetodosALVELIO.RowTypeColumn))
         {
-            var rowType = Convert.ToString(row["__ALVELIO_ROW_TYPE"]) ?? string.Empty;
-            var rowLabel = Convert.ToString(row["__ALVELIO_ROW_LABEL"]) ?? string.Empty;
+            var rowType = Convert.ToString(row[MetodosALVELIO.RowTypeColumn]) ?? string.Empty;
+            var rowLabel = Convert.ToString(row[MetodosALVELIO.RowLabelColumn]) ?? string.Empty;
             var labelColumnIndex = GetPresentationLabelColumnIndex();
-            if (rowType == "grupo")
+            if (rowType == MetodosALVELIO.GroupRow)
             {
                 // A real label, not the tinted title row: the label belongs to its own
                 // column, where the user can sort, search and see the whole text.
@@ -1187,9 +1187,9 @@ public sealed class ReportViewerForm : Form
                 e.FormattingApplied = true;
                 return;
             }
-            if (rowType is "subtotal" or "total" or "existencias")
+            if (rowType is MetodosALVELIO.SubtotalRow or MetodosALVELIO.GeneralTotalRow or MetodosALVELIO.StockRow)
             {
-                style.BackColor = rowType == "total" ? StudioTheme.Total : StudioTheme.Subtotal;
+                style.BackColor = rowType == MetodosALVELIO.GeneralTotalRow ? StudioTheme.Total : StudioTheme.Subtotal;
                 style.ForeColor = StudioTheme.Text;
                 style.Font = _totalFont;
                 if (e.ColumnIndex == labelColumnIndex) e.Value = rowLabel;
@@ -1222,13 +1222,13 @@ public sealed class ReportViewerForm : Form
     /// </summary>
     private void PaintNestedGroupLabels(object? sender, DataGridViewRowPostPaintEventArgs e)
     {
-        if (_grid.Rows[e.RowIndex].DataBoundItem is not DataRowView row || row.DataView?.Table is not { } table || !table.Columns.Contains("__ALVELIO_ROW_TYPE")) return;
-        var rowType = Convert.ToString(row["__ALVELIO_ROW_TYPE"]);
-        if (rowType is not "grupo" and not "subtotal" and not "total" and not "existencias") return;
+        if (_grid.Rows[e.RowIndex].DataBoundItem is not DataRowView row || row.DataView?.Table is not { } table || !table.Columns.Contains(MetodosALVELIO.RowTypeColumn)) return;
+        var rowType = Convert.ToString(row[MetodosALVELIO.RowTypeColumn]);
+        if (rowType is not MetodosALVELIO.GroupRow and not MetodosALVELIO.SubtotalRow and not MetodosALVELIO.GeneralTotalRow and not MetodosALVELIO.StockRow) return;
         var availableWidth = _grid.ClientSize.Width - 2;
-        if (rowType is "subtotal" or "total" or "existencias")
+        if (rowType is MetodosALVELIO.SubtotalRow or MetodosALVELIO.GeneralTotalRow or MetodosALVELIO.StockRow)
         {
-            var totals = (rowType == "existencias" ? ReportStockService.Fields : _report.Presentacion.Totales.Select(total => total.Campo)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var totals = (rowType == MetodosALVELIO.StockRow ? ReportStockService.Fields : _report.Presentacion.Totales.Select(total => total.Campo)).ToHashSet(StringComparer.OrdinalIgnoreCase);
             var totalColumnLefts = (from DataGridViewColumn column in _grid.Columns
                                 where column.Visible && totals.Contains(column.DataPropertyName)
                                 let bounds = _grid.GetColumnDisplayRectangle(column.Index, false)
@@ -1240,11 +1240,11 @@ public sealed class ReportViewerForm : Form
         // The text is inset 8 px on each side, so bands of 16 px or less are skipped.
         if (availableWidth <= 16) return;
         var rectangle = new Rectangle(1, e.RowBounds.Top + 1, availableWidth - 1, e.RowBounds.Height - 2);
-        using var brush = new SolidBrush(_grid.Rows[e.RowIndex].Selected ? StudioTheme.Selection : rowType == "grupo" ? StudioTheme.Group : rowType == "total" ? StudioTheme.Total : StudioTheme.Subtotal);
+        using var brush = new SolidBrush(_grid.Rows[e.RowIndex].Selected ? StudioTheme.Selection : rowType == MetodosALVELIO.GroupRow ? StudioTheme.Group : rowType == MetodosALVELIO.GeneralTotalRow ? StudioTheme.Total : StudioTheme.Subtotal);
         e.Graphics.FillRectangle(brush, rectangle);
         rectangle.Inflate(-8, 0);
-        var value = Convert.ToString(row["__ALVELIO_ROW_LABEL"]) ?? string.Empty;
-        TextRenderer.DrawText(e.Graphics, value, rowType == "grupo" ? _groupFont : _totalFont, rectangle, StudioTheme.Text, TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
+        var value = Convert.ToString(row[MetodosALVELIO.RowLabelColumn]) ?? string.Empty;
+        TextRenderer.DrawText(e.Graphics, value, rowType == MetodosALVELIO.GroupRow ? _groupFont : _totalFont, rectangle, StudioTheme.Text, TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
     }
 
     private void UpdateSearchMatches(bool moveToFirst)

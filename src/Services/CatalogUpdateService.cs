@@ -221,7 +221,7 @@ public sealed partial class CatalogUpdateService
         // A hierarchical view requires at least one level and the other views allow none. The
         // limit is five levels, and AgruparPor must be empty when levels are used.
         if (hierarchicalGrid != (report.Presentacion.NivelesAgrupacion.Count > 0) ||
-            report.Presentacion.NivelesAgrupacion.Count > 5 ||
+            report.Presentacion.NivelesAgrupacion.Count > ReportGrouping.MaximumLevels ||
             hierarchicalGrid && report.Presentacion.AgruparPor.Count > 0)
             throw new InvalidDataException($"El informe '{report.Nombre}' contiene niveles de agrupación no válidos.");
         // groupedFields is shared with the AgruparPor loop, so a field may appear only once across

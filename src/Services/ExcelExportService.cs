@@ -133,11 +133,11 @@ public sealed class ExcelExportService
         int row = 5;
         foreach (DataRow sourceRow in presented.Rows)
         {
-            string rowType = Convert.ToString(sourceRow["__ALVELIO_ROW_TYPE"]) ?? "detalle";
-            string rowLabel = Convert.ToString(sourceRow["__ALVELIO_ROW_LABEL"]) ?? string.Empty;
+            string rowType = Convert.ToString(sourceRow[MetodosALVELIO.RowTypeColumn]) ?? MetodosALVELIO.DetailRow;
+            string rowLabel = Convert.ToString(sourceRow[MetodosALVELIO.RowLabelColumn]) ?? string.Empty;
             // Group rows span the full width and show only the label. Any type other than a group
             // or summary type is written as a detail row.
-            if (rowType == "grupo")
+            if (rowType == MetodosALVELIO.GroupRow)
             {
                 IXLRange group = ws.Range(row, 1, row, cols).Merge();
                 group.Value = rowLabel;
@@ -156,12 +156,12 @@ public sealed class ExcelExportService
                     WriteCellValue(ws.Cell(row, i + 1), sourceRow[columns[i].Campo]);
                 }
 
-                bool summaryRow = rowType == "subtotal" || rowType == "total" || rowType == "existencias";
+                bool summaryRow = rowType == MetodosALVELIO.SubtotalRow || rowType == MetodosALVELIO.GeneralTotalRow || rowType == MetodosALVELIO.StockRow;
                 if (summaryRow)
                 {
                     if (labelColumn > 0) ws.Cell(row, labelColumn).Value = rowLabel;
                     else ws.Cell(row, 1).GetComment().AddText(rowLabel);
-                    if (rowType == "existencias")
+                    if (rowType == MetodosALVELIO.StockRow)
                     {
                         int stockColumn = columns.FindIndex(column => ReportStockService.Fields.Contains(
                             column.Campo, StringComparer.OrdinalIgnoreCase)) + 1;
@@ -172,7 +172,7 @@ public sealed class ExcelExportService
                     }
                     IXLRange summary = ws.Range(row, 1, row, cols);
                     summary.Style.Font.Bold = true;
-                    summary.Style.Fill.BackgroundColor = rowType == "total"
+                    summary.Style.Fill.BackgroundColor = rowType == MetodosALVELIO.GeneralTotalRow
                         ? XLColor.FromHtml("#D1E0F1")
                         : XLColor.FromHtml("#F0F5FB");
                     summary.Style.Border.TopBorder = XLBorderStyleValues.Medium;
