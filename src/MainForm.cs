@@ -483,8 +483,7 @@ public sealed class MainForm : Form
             // Only active reports are shown, in their configured order.
             _reports = effective.Informes.Where(x => x.Activo).OrderBy(x => x.Orden).ToList();
             RenderCards();
-            var catalogCode = CurrentCatalogCode();
-            var licensing = "catálogo " + catalogCode;
+            var licensing = "catálogo " + CurrentCatalogCode();
             // Example: 1 gives "1 informe disponible", 3 gives "3 informes disponibles".
             _catalogStatus =
                 $"{_reports.Count} informe{(_reports.Count == 1 ? string.Empty : "s")} disponible{(_reports.Count == 1 ? string.Empty : "s")} · " +

@@ -894,7 +894,7 @@ public sealed class ReportViewerForm : Form
 
         if (definition.Tipo.Equals("fecha", StringComparison.OrdinalIgnoreCase))
         {
-            var picker = new StudioDatePicker
+            return new StudioDatePicker
             {
                 AccessibleName = definition.Etiqueta,
                 Width = width,
@@ -902,7 +902,6 @@ public sealed class ReportViewerForm : Form
                 Checked = false,
                 Font = new Font("Segoe UI", 9.5f)
             };
-            return picker;
         }
 
         if (definition.Tipo.Equals("booleano", StringComparison.OrdinalIgnoreCase))
@@ -981,8 +980,7 @@ public sealed class ReportViewerForm : Form
             }
             StartStage("Ejecutando la consulta del informe");
             EnsureAuthorized();
-            var data = await session.ExecuteAsync(_report, values, _cancellationSource.Token);
-            _currentData = data;
+            _currentData = await session.ExecuteAsync(_report, values, _cancellationSource.Token);
             StartStage("Preparando resultados");
             _chart.SetData(_currentData, _report.Presentacion.CampoCategoria, _report.Presentacion.CampoValor);
             // New data clears any previous sort.

@@ -86,8 +86,7 @@ internal static class StudioTheme
 
     internal static ContextMenuStrip Menu(bool checks = false)
     {
-        var menu = new ContextMenuStrip { ShowImageMargin = checks, BackColor = Surface, ForeColor = Text, Font = new Font("Segoe UI", 9.5F), Padding = new Padding(5), Renderer = new StudioMenuRenderer() };
-        return menu;
+        return new ContextMenuStrip { ShowImageMargin = checks, BackColor = Surface, ForeColor = Text, Font = new Font("Segoe UI", 9.5F), Padding = new Padding(5), Renderer = new StudioMenuRenderer() };
     }
 
     internal static void UseDarkTitleBar(Form form)

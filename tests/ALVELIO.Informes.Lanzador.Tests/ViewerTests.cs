@@ -211,7 +211,7 @@ public class ViewerTests
             Assert.Equal((XLDataType.DateTime, new DateTime(2020, 1, 1)), (sheet.Cell(5, 5).DataType, sheet.Cell(5, 5).GetDateTime()));
         }
 
-        ((TextBox)Ui.Field<Dictionary<string, Control>>(viewer, "_filterControls")["@Texto"]).Text = "ninguno";
+        Ui.Field<Dictionary<string, Control>>(viewer, "_filterControls")["@Texto"].Text = "ninguno";
         Ui.Button<StudioButton>(viewer, "Consultar").PerformClick();
         Ui.WaitUntil(() => Ui.Field<Label>(viewer, "_statusLabel").Text == "0 registros");
         Assert.False(Ui.Field<Button>(viewer, "_exportButton").Enabled);
