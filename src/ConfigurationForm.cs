@@ -71,7 +71,7 @@ public sealed class ConfigurationForm : Form
         };
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 205));
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        // All twelve rows are fixed at 40 px, which matches the table height of 530 px minus
+        // All twelve rows are fixed at 40 px, which fits within the table height of 530 px minus
         // padding.
         for (var row = 0; row < table.RowCount; row++) table.RowStyles.Add(new RowStyle(SizeType.Absolute, 40));
 
@@ -119,8 +119,8 @@ public sealed class ConfigurationForm : Form
         _credentialNote = new Label { ForeColor = StudioTheme.Muted, AutoSize = true, Anchor = AnchorStyles.Left };
         AddRow(table, 11, "Credenciales", _credentialNote);
 
-        // The text of the check boxes and pickers never changes, so the separate handlers below
-        // are what invalidate the test for those controls.
+        // The text of the check boxes never changes, so the separate handlers below are what
+        // invalidate the test for them.
         foreach (Control control in new Control[] { _erpBox, _profileNameBox, _serverBox, _databaseBox, _authenticationBox, _sqlUserBox, _sqlPasswordBox, _rememberSqlPasswordBox, _timeoutBox, _encryptBox, _trustCertificateBox })
         {
             control.TextChanged += (_, _) => InvalidateTest();

@@ -67,7 +67,7 @@ internal sealed class Scenario : IDisposable
 
 /// <summary>
 /// The update server: serves the files put under their paths, 404 for anything else, and records
-/// every requested path.
+/// every requested address.
 /// </summary>
 internal sealed class UpdateServer : HttpMessageHandler
 {

@@ -100,7 +100,7 @@ internal sealed class Dialogs : IDisposable
     /// <summary>Yes/No boxes are answered No, other boxes OK, unless the test says otherwise.</summary>
     public Func<string, DialogResult>? Answer { get; set; }
 
-    /// <summary>A file dialog (Open or Save) answered with this path, or a form of type T.</summary>
+    /// <summary>A form or dialog of type T, handled when it opens; File answers a file dialog (Open or Save) with a path.</summary>
     public Dialogs On<T>(Action<T> handle)
     {
         _handlers.Add((typeof(T), target => handle((T)target)));
