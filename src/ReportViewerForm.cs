@@ -1228,10 +1228,10 @@ public sealed class ReportViewerForm : Form
         {
             var totals = (rowType == MetodosALVELIO.StockRow ? ReportStockService.Fields : _report.Presentacion.Totales.Select(total => total.Campo)).ToHashSet(StringComparer.OrdinalIgnoreCase);
             var totalColumnLefts = (from DataGridViewColumn column in _grid.Columns
-                                where column.Visible && totals.Contains(column.DataPropertyName)
-                                let bounds = _grid.GetColumnDisplayRectangle(column.Index, false)
-                                where bounds.Width > 0
-                                select bounds.Left).ToArray();
+                                    where column.Visible && totals.Contains(column.DataPropertyName)
+                                    let bounds = _grid.GetColumnDisplayRectangle(column.Index, false)
+                                    where bounds.Width > 0
+                                    select bounds.Left).ToArray();
             // The band ends at the left edge of the leftmost visible totals or stock column.
             if (totalColumnLefts.Length > 0) availableWidth = Math.Min(availableWidth, totalColumnLefts.Min());
         }
